@@ -4,6 +4,8 @@ using UnityEngine;
 using WoodKit;
 using FybCommon;
 
+[assembly: MelonInfo(typeof(PlayerPianoMod.PianoCore), "Player Piano", "1.0.0", "Player Piano")]
+
 namespace PlayerPianoMod;
 
 /// <summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using WoodKit.Core;
+using static WoodKit.Core;
 
 namespace PlayerPianoMod;
 

@@ -4,8 +4,8 @@ using Il2CppInterop.Runtime.Attributes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using WoodKit;
-using WoodKit.Core;
-using WoodKit.Placement;
+using static WoodKit.Core;
+using static WoodKit.Placement;
 
 namespace PlayerPianoMod
 {
@@ -241,7 +241,7 @@ namespace PlayerPianoMod
                     // Only the top note is owned; the rest of the group stays in the
                     // accompaniment.
                     owned.Add(top);
-                    notes.Add(new Note { T = at, Lane = -1, Pitches = new[] { p.Pitch[top] }, Vel = p.Vel[top] });
+                    notes.Add(new Note { T = at, Lane = -1, Pitches = new int[] { p.Pitch[top] }, Vel = p.Vel[top] });
                     lastT = at;
                 }
                 // the left hand's own keys are deliberately left for PlayerPiano —
