@@ -56,12 +56,12 @@ namespace StandIn
 
         /// <summary>
         /// Frames at 60 a second of game time from 0 to seconds, never faster than the wall clock
-        /// times speed, so work the mod does in the background keeps up.
+        /// times speed, so work the mod does in the background keeps up. Stops early once until is true.
         /// </summary>
-        public static void Run(double seconds, double speed, Func<double, FrameInput> input, Action<double> afterFrame = null)
+        public static void Run(double seconds, double speed, Func<double, FrameInput> input, Action<double> afterFrame = null, Func<bool> until = null)
         {
             var wall = Stopwatch.StartNew();
-            for (int i = 0; i * Step <= seconds + 1e-9; i++)
+            for (int i = 0; i * Step <= seconds + 1e-9 && until?.Invoke() != true; i++)
             {
                 double t = i * Step, ahead = t / speed - wall.Elapsed.TotalSeconds;
                 if (ahead > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(ahead));

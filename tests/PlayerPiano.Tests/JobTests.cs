@@ -1,0 +1,198 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.UI.Shop;
+using StandIn;
+using UnityEngine;
+using WoodKit;
+using Xunit;
+
+namespace PlayerPianoMod.Tests;
+
+/// <summary>One test for each thing the mod does for a player, through the mod as the game runs it.</summary>
+public sealed class JobTests : IDisposable
+{
+    public void Dispose() => Game.Leave();
+
+    /// <summary>Presses each key in the frame the song clock reaches its time, until the results show.</summary>
+    internal static void PlayChart(params (double T, KeyCode Key)[] presses)
+    {
+        int next = 0;
+        Game.Run(40, () =>
+        {
+            var input = new FrameInput();
+            if (next < presses.Length && PlayerPiano.SongTime + Frames.Step >= presses[next].T) input.Held.Add(presses[next++].Key);
+            return input;
+        }, () => Game.Shown.Contains("Play again"));
+        Assert.Contains("Play again", Game.Shown);
+    }
+
+    internal static readonly (double, KeyCode)[] ScaleLanes =
+        new[] { KeyCode.S, KeyCode.D, KeyCode.F, KeyCode.J, KeyCode.K, KeyCode.L, KeyCode.L, KeyCode.L }.Select((k, i) => (i * 0.5, k)).ToArray();
+
+    [Fact]
+    public void Start_ListsThePianoInBothHardwareShopsAt2500()
+    {
+        Assert.NotNull(Game.Mod);
+        foreach (var name in new[] { "Dan's Hardware", "Handy Hank's Hardware" })
+        {
+            var listing = Assert.Single(ShopInterface.AllShops.Single(s => s.ShopName == name).Listings, l => l.ItemId == PianoCore.PianoId);
+            Assert.Equal(("Player Piano", 2500f), (listing.Name, listing.Price));
+        }
+    }
+
+    [Fact]
+    public void PriceMultiplier_FromThePreferencesFile_SetsTheShopPrice()
+    {
+        string game = Path.Combine(Game.Root, "priced");
+        Directory.CreateDirectory(Path.Combine(game, "UserData"));
+        File.WriteAllText(Path.Combine(game, "UserData", "MelonPreferences.cfg"), "[PlayerPiano]\nPriceMultiplier = 0.5\n");
+        var runner = Process.Start(new ProcessStartInfo("dotnet", $"Game.dll --game \"{game}\" --seconds 0")
+            { RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory })!;
+        string output = runner.StandardOutput.ReadToEnd();
+        runner.WaitForExit();
+        Assert.Contains("Dan's Hardware: Player Piano  $1,250", output);
+        Assert.Contains("Handy Hank's Hardware: Player Piano  $1,250", output);
+    }
+
+    [Fact]
+    public void UserMidiSongs_AreOfferedByFileName_AndABrokenFileIsSkipped()
+    {
+        Game.NewWorld(("b.mid", Midi.Scale()), ("a.midi", Midi.Scale()), ("broken.mid", new byte[] { 1, 2, 3 }), ("notes.txt", Midi.Scale()));
+        string log = Game.Logged(() => Game.Run(0.1, "0:P"));
+        Assert.Equal(new[] { "a", "b" }, PlayerPiano.Pieces.Select(p => p.Title));
+        Assert.Contains("Piano: couldn't read broken.mid", log);
+        Assert.Contains("Piano: 2 of your own song(s) loaded", log);
+        Assert.Contains("Piano: stainedglass is missing.", log);
+    }
+
+    [Fact]
+    public void FacingAPiano_ShowsTheHint_AndEOpensTheMenu()
+    {
+        Game.NewWorld(("scale.mid", Midi.Scale()));
+        Game.Run(0.2, "0:P");
+        Assert.Equal("[E] Piano: Autoplay or Play it yourself    [Hold Right Click] Pick up", Game.Shown);
+        Game.Run(0.2, "0:E");
+        Assert.Contains("PLAYER PIANO", Game.Shown);
+        Assert.False(PlayerSingleton<PlayerMovement>.Instance.CanMove);
+        Assert.False(PlayerSingleton<PlayerCamera>.Instance.CanLook);
+    }
+
+    [Fact]
+    public void MainMenu_ChangesPieceByKeyAndButton_AndEscapeCloses()
+    {
+        Game.NewWorld(("a.mid", Midi.Scale()), ("b.mid", Midi.Scale()));
+        Game.OpenMenu();
+        Assert.Contains("\na\n", Game.Shown);
+        Game.Run(0.1, "0:RightArrow");
+        Assert.Contains("\nb\n", Game.Shown);
+        // The "<" button, then "Stop the piano", which is off while the piano is quiet.
+        Game.Run(0.1, "0:Mouse0@700,478 0.05:Mouse0@800,640");
+        Assert.Contains("\na\n", Game.Shown);
+        Assert.Contains("The piano is quiet", Game.Shown);
+        Game.Run(0.5, "0.4:Escape");
+        Assert.DoesNotContain("PLAYER PIANO", Game.Shown);
+        Assert.True(PlayerSingleton<PlayerMovement>.Instance.CanMove);
+    }
+
+    [Fact]
+    public void Autoplay_SoundsThePiece_PressesItsKeys_ThenPlaysTheNext()
+    {
+        Game.NewWorld(("a.mid", Midi.Scale()), ("b.mid", Midi.Notes((0, 480, 72, 100))));
+        Game.OpenMenu();
+        Game.Run(0.5, "0.4:Alpha1");
+        Assert.Contains("Now playing: a", Game.Shown);
+        Game.Run(5, "", () => PlayerPiano.SongTime > 1.05);
+        double start = AudioSettings.dspTime - PlayerPiano.SongTime;
+        Assert.Equal(new[] { 48, 64 }, Game.KeysDown.OrderBy(k => k));
+        Assert.True(Game.Loudest(start, start + 1) > 0.05f);
+        Assert.Equal(0f, Game.Loudest(start - 1, start - 0.01));
+        Game.Run(20, "", () => Game.Shown.Contains("Now playing: b"));
+        Assert.Contains("Now playing: b", Game.Shown);
+    }
+
+    [Fact]
+    public void PlayItYourself_SeatsThePlayer_JudgesTheLanes_AndShowsTheResults()
+    {
+        Game.NewWorld(("scale.mid", Midi.Scale()));
+        Game.OpenMenu();
+        Game.Run(0.5, "0.4:Alpha2");
+        Assert.Contains("PLAY IT YOURSELF", Game.Shown);
+        Game.Run(0.5, "0.4:Space");
+        Vector3 bench = Placement.All[0].Go.transform.TransformPoint(new Vector3(0f, 0.05f, -1.65f));
+        Assert.True((PlayerSingleton<PlayerMovement>.Instance.transform.position - bench).magnitude < 1e-4f);
+        PlayChart(ScaleLanes);
+        Assert.Contains("Score 800    Accuracy 100%", Game.Shown);
+        Assert.Contains("Perfect 8    Good 0    Miss 0    Best combo 8", Game.Shown);
+        Assert.Contains("NEW BEST!", Game.Shown);
+    }
+
+    [Fact]
+    public void BestScores_ComeBackWithTheirSave_AndNotWithAnother()
+    {
+        var song = ("one.mid", Midi.Notes((0, 480, 72, 100)));
+        string save = Game.NewWorld(song);
+        Game.OpenMenu();
+        Game.Run(1, "0.4:Alpha2 0.8:Space");
+        PlayChart((0, KeyCode.F));
+        World.Save();
+        Game.Load(save);
+        Game.OpenMenu();
+        Game.Run(0.5, "0.4:Alpha2");
+        Assert.Contains("best 100", Game.Shown);
+        Game.NewWorld(song);
+        Game.OpenMenu();
+        Game.Run(0.5, "0.4:Alpha2");
+        Assert.DoesNotContain("best", Game.Shown);
+    }
+
+    [Fact]
+    public void PickingUpAPlayingPiano_RemovesIt_AndSilencesIt()
+    {
+        Game.NewWorld(("scale.mid", Midi.Scale()));
+        Game.OpenMenu();
+        Game.Run(0.5, "0.4:Alpha1");
+        Game.Run(5, "", () => PlayerPiano.SongTime > 0.2);
+        var go = Placement.All[0].Go;
+        Game.Run(2, "0-2:Mouse1", () => Placement.All.Count == 0);
+        double at = AudioSettings.dspTime;
+        Assert.True(go == null);
+        Assert.False(PlayerPiano.Playing);
+        Assert.True(Game.Loudest(at - 0.5, at) > 0.05f);
+        Assert.Equal(0f, Game.Loudest(at + 0.001, at + 5));
+    }
+
+    [Fact]
+    public void LeavingTheWorld_StopsAndClosesEverything_AndTheNextWorldStartsClean()
+    {
+        Game.NewWorld(("scale.mid", Midi.Scale()));
+        Game.OpenMenu();
+        Game.Run(1, "0.4:Alpha2 0.8:Space");
+        Game.Run(5, "", () => PlayerPiano.SongTime > 0.1);
+        Game.Leave();
+        double at = AudioSettings.dspTime;
+        Assert.False(PlayAlong.IsOpen);
+        Assert.False(PlayerPiano.Playing);
+        Assert.Equal(0f, Game.Loudest(at, at + 5));
+        Game.NewWorld(("scale.mid", Midi.Scale()));
+        Game.OpenMenu();
+        Game.Run(0.5, "0.4:Alpha1");
+        Assert.True(PlayerPiano.PlayingOn(Placement.All[0]));
+    }
+
+    [Fact]
+    public void DevGiveKey_SetsAPianoDownInFrontOfThePlayer_SquaredToRotateStep()
+    {
+        Game.NewWorld();
+        PlayerSingleton<PlayerMovement>.Instance.transform.rotation = Quaternion.Euler(0f, 30f, 0f);
+        Game.Run(0.1, "0:P");
+        var piano = Assert.Single(Placement.All).Go.transform;
+        Assert.True((piano.position - new Vector3(1.1f, 0f, 1.905f)).magnitude < 0.01f);
+        Assert.True((piano.forward - Vector3.forward).magnitude < 1e-4f);
+        Assert.Equal(Enumerable.Range(21, 88).Select(m => "Key_" + m),
+            piano.gameObject.GetComponentsInChildren<Transform>(true).Select(t => t.name).Where(n => n.StartsWith("Key_")).OrderBy(n => int.Parse(n[4..])));
+    }
+}
