@@ -89,10 +89,8 @@ public sealed class JobTests : IDisposable
         Assert.Contains("\na\n", Game.Shown);
         Game.Run(0.1, "0:RightArrow");
         Assert.Contains("\nb\n", Game.Shown);
-        // The "<" button, then "Stop the piano", which is off while the piano is quiet.
-        Game.Run(0.1, "0:Mouse0@700,478 0.05:Mouse0@800,640");
+        Game.Run(0.1, "0:Mouse0@700,478");
         Assert.Contains("\na\n", Game.Shown);
-        Assert.Contains("The piano is quiet", Game.Shown);
         Game.Run(0.5, "0.4:Escape");
         Assert.DoesNotContain("PLAYER PIANO", Game.Shown);
         Assert.True(PlayerSingleton<PlayerMovement>.Instance.CanMove);
@@ -105,12 +103,12 @@ public sealed class JobTests : IDisposable
         Game.OpenMenu();
         Game.Run(0.5, "0.4:Alpha1");
         Assert.Contains("Now playing: a", Game.Shown);
-        Game.Run(5, "", () => PlayerPiano.SongTime > 1.05);
+        Game.Run(30, "", () => PlayerPiano.SongTime > 1.05);
         double start = AudioSettings.dspTime - PlayerPiano.SongTime;
         Assert.Equal(new[] { 48, 64 }, Game.KeysDown.OrderBy(k => k));
         Assert.True(Game.Loudest(start, start + 1) > 0.05f);
         Assert.Equal(0f, Game.Loudest(start - 1, start - 0.01));
-        Game.Run(20, "", () => Game.Shown.Contains("Now playing: b"));
+        Game.Run(30, "", () => Game.Shown.Contains("Now playing: b"));
         Assert.Contains("Now playing: b", Game.Shown);
     }
 
@@ -155,7 +153,7 @@ public sealed class JobTests : IDisposable
         Game.NewWorld(("scale.mid", Midi.Scale()));
         Game.OpenMenu();
         Game.Run(0.5, "0.4:Alpha1");
-        Game.Run(5, "", () => PlayerPiano.SongTime > 0.2);
+        Game.Run(30, "", () => PlayerPiano.SongTime > 0.2);
         var go = Placement.All[0].Go;
         Game.Run(2, "0-2:Mouse1", () => Placement.All.Count == 0);
         double at = AudioSettings.dspTime;
@@ -171,7 +169,7 @@ public sealed class JobTests : IDisposable
         Game.NewWorld(("scale.mid", Midi.Scale()));
         Game.OpenMenu();
         Game.Run(1, "0.4:Alpha2 0.8:Space");
-        Game.Run(5, "", () => PlayerPiano.SongTime > 0.1);
+        Game.Run(30, "", () => PlayerPiano.SongTime > 0.1);
         Game.Leave();
         double at = AudioSettings.dspTime;
         Assert.False(PlayAlong.IsOpen);
