@@ -17,17 +17,26 @@ public sealed class JobTests : IDisposable
 {
     public void Dispose() => Game.Leave();
 
-    /// <summary>Presses each key in the frame the song clock reaches its time, until the results show.</summary>
-    internal static void PlayChart(params (double T, KeyCode Key)[] presses)
+    /// <summary>
+    /// Presses each key in the frame the song clock reaches its time, until the results show; gives
+    /// the DSP times of the presses.
+    /// </summary>
+    internal static double[] PlayChart(params (double T, KeyCode Key)[] presses)
     {
+        var at = new double[presses.Length];
         int next = 0;
         Game.Run(40, () =>
         {
             var input = new FrameInput();
-            if (next < presses.Length && PlayerPiano.SongTime + Frames.Step >= presses[next].T) input.Held.Add(presses[next++].Key);
+            if (next < presses.Length && PlayerPiano.SongTime + Frames.Step >= presses[next].T)
+            {
+                at[next] = AudioSettings.dspTime + Frames.Step;
+                input.Held.Add(presses[next++].Key);
+            }
             return input;
         }, () => Game.Shown.Contains("Play again"));
         Assert.Contains("Play again", Game.Shown);
+        return at;
     }
 
     internal static readonly (double, KeyCode)[] ScaleLanes =
@@ -67,6 +76,35 @@ public sealed class JobTests : IDisposable
         Assert.Contains("Piano: couldn't read broken.mid", log);
         Assert.Contains("Piano: 2 of your own song(s) loaded", log);
         Assert.Contains("Piano: stainedglass is missing.", log);
+    }
+
+    [Fact]
+    public void BundledPieces_ReadAllThreeHtfpVersions()
+    {
+        static byte[] Htfp(int version, Action<BinaryWriter> notes)
+        {
+            var m = new MemoryStream();
+            var w = new BinaryWriter(m);
+            w.Write("HTFP"u8); w.Write(version); w.Write(2); w.Write((ushort)3); w.Write("Air"u8);
+            notes(w);
+            return m.ToArray();
+        }
+        // Starts 0 and 1 s, keys up after 0.25 and 0.5 s, sounds on 0 and 0.25 s past that.
+        var v1 = Htfp(1, w => { w.Write(0f); w.Write(0.25f); w.Write(0.25f); w.Write((byte)60); w.Write((byte)255); w.Write(1f); w.Write(1.5f); w.Write(1.75f); w.Write((byte)72); w.Write((byte)0); });
+        var v2 = Htfp(2, w => w.Write(new byte[] { 0, 0xE8, 0x07, 0xFA, 0x01, 0xF4, 0x03, 0, 0xFA, 0x01, 60, 72, 255, 0 }));
+        var v3 = Htfp(3, w => { w.Write((ushort)10); w.Write(new byte[] { 0, 100, 25, 50, 0, 25, 60, 72, 255, 0 }); });
+        foreach (var bytes in new[] { v1, v2, v3 })
+        {
+            var p = PianoPiece.Load(new MemoryStream(bytes));
+            Assert.Equal("Air", p.Title);
+            Assert.Equal(new[] { 0f, 1f }, p.Start);
+            Assert.Equal(new[] { 0.25f, 1.5f }, p.KeyEnd);
+            Assert.Equal(new[] { 0.25f, 1.75f }, p.SoundEnd);
+            Assert.Equal(new byte[] { 60, 72 }, p.Pitch);
+            Assert.Equal(new[] { 1f, 0f }, p.Vel);
+            Assert.Equal(1.75f, p.Length);
+        }
+        Assert.Null(PianoPiece.Load(new MemoryStream(Midi.Scale())));
     }
 
     [Fact]
