@@ -120,7 +120,7 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public void MainMenu_ChangesPieceByKeyAndButton_AndEscapeCloses()
+    public void MainMenu_ChangesPieceByKeyAndButton_EscapeCloses_AndThreeStopsThePiano()
     {
         Game.NewWorld(("a.mid", Midi.Scale()), ("b.mid", Midi.Scale()));
         Game.OpenMenu();
@@ -132,6 +132,12 @@ public sealed class JobTests : IDisposable
         Game.Run(0.5, "0.4:Escape");
         Assert.DoesNotContain("PLAYER PIANO", Game.Shown);
         Assert.True(PlayerSingleton<PlayerMovement>.Instance.CanMove);
+        // Back with autoplay going, 3 stops the piano.
+        Game.Run(0.8, "0:E 0.4:Alpha1 0.6:E");
+        Assert.Contains("Now playing: a", Game.Shown);
+        Game.Run(0.5, "0.4:Alpha3");
+        Assert.Contains("The piano is quiet", Game.Shown);
+        Assert.False(PlayerPiano.Playing);
     }
 
     [Fact]

@@ -108,6 +108,18 @@ public sealed class RulesTests : IDisposable
     }
 
     [Fact]
+    public void PlayAlong_EscapeDuringARun_StopsThePiano_AndGoesBackToSetup()
+    {
+        Game.NewWorld(("scale.mid", Midi.Scale()));
+        Game.OpenMenu();
+        Game.Run(1, "0.4:Alpha2 0.8:Space");
+        Game.Run(30, "", () => PlayerPiano.SongTime > 0.1);
+        Game.Run(0.1, "0:Escape");
+        Assert.Contains("PLAY IT YOURSELF", Game.Shown);
+        Assert.False(PlayerPiano.Playing);
+    }
+
+    [Fact]
     public void PlayAlong_ChordBar_IsHitWithSpace_AndSoundsOnlyWhenHit()
     {
         Game.NewWorld(("chord.mid", Midi.Notes((0, 480, 48, 100), (0, 480, 52, 100), (0, 480, 55, 100))));

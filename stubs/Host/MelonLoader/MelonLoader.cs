@@ -41,7 +41,6 @@ namespace MelonLoader
     {
         public static void Msg(string text) => Print(null, text);
         public static void Warning(string text) => Print(null, text);
-        public static void Error(string text) => Print(null, text);
 
         private static void Print(string name, string text) =>
             Console.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] " + (name == null ? "" : $"[{name}] ") + text);

@@ -61,8 +61,6 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component, new() => Attach(new T());
 
-        public T GetComponent<T>() where T : Component => Components.OfType<T>().FirstOrDefault();
-
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : Component
         {
             var found = new List<T>();
