@@ -177,8 +177,7 @@ public sealed class JobTests : IDisposable
     {
         var song = ("one.mid", Midi.Notes((0, 480, 72, 100)));
         string save = Game.NewWorld(song);
-        Game.OpenMenu();
-        Game.Run(1, "0.4:Alpha2 0.8:Space");
+        Game.StartRun();
         PlayChart((0, KeyCode.F));
         World.Save();
         Game.Load(save);
@@ -211,8 +210,7 @@ public sealed class JobTests : IDisposable
     public void LeavingTheWorld_StopsAndClosesEverything_AndTheNextWorldStartsClean()
     {
         Game.NewWorld(("scale.mid", Midi.Scale()));
-        Game.OpenMenu();
-        Game.Run(1, "0.4:Alpha2 0.8:Space");
+        Game.StartRun();
         Game.Run(30, "", () => PlayerPiano.SongTime > 0.1);
         Game.Leave();
         double at = AudioSettings.dspTime;

@@ -99,8 +99,7 @@ public sealed class RulesTests : IDisposable
     public void PlayAlong_JudgesByTiming_AndAPressIntoNothingBreaksTheCombo()
     {
         Game.NewWorld(("scale.mid", Midi.Scale()));
-        Game.OpenMenu();
-        Game.Run(1, "0.4:Alpha2 0.8:Space");
+        Game.StartRun();
         JobTests.PlayChart((0.1, KeyCode.S), (0.5, KeyCode.D), (1.5, KeyCode.J), (1.75, KeyCode.K), (2.0, KeyCode.K));
         Assert.Contains("Score 360    Accuracy 45%", Game.Shown);
         Assert.Contains("Perfect 3    Good 1    Miss 4    Best combo 2", Game.Shown);
@@ -111,8 +110,7 @@ public sealed class RulesTests : IDisposable
     public void PlayAlong_EscapeDuringARun_StopsThePiano_AndGoesBackToSetup()
     {
         Game.NewWorld(("scale.mid", Midi.Scale()));
-        Game.OpenMenu();
-        Game.Run(1, "0.4:Alpha2 0.8:Space");
+        Game.StartRun();
         Game.Run(30, "", () => PlayerPiano.SongTime > 0.1);
         Game.Run(0.1, "0:Escape");
         Assert.Contains("PLAY IT YOURSELF", Game.Shown);
@@ -123,8 +121,7 @@ public sealed class RulesTests : IDisposable
     public void PlayAlong_ChordBar_IsHitWithSpace_AndSoundsOnlyWhenHit()
     {
         Game.NewWorld(("chord.mid", Midi.Notes((0, 480, 48, 100), (0, 480, 52, 100), (0, 480, 55, 100))));
-        Game.OpenMenu();
-        Game.Run(1, "0.4:Alpha2 0.8:Space");
+        Game.StartRun();
         double hit = JobTests.PlayChart((0, KeyCode.Space))[0];
         Assert.Contains("Perfect 1    Good 0    Miss 0    Best combo 1", Game.Shown);
         Assert.Equal(0f, Game.Loudest(hit - 3, hit - 0.01));
@@ -135,8 +132,7 @@ public sealed class RulesTests : IDisposable
     public void PlayAlong_ARepeatedNoteHoldsItsLane_AndTheTenthHitInARowScoresDouble()
     {
         Game.NewWorld(("repeat.mid", Midi.Notes(Enumerable.Range(0, 11).Select(i => (i * 480, 400, 72, 100)).ToArray())));
-        Game.OpenMenu();
-        Game.Run(1, "0.4:Alpha2 0.8:Space");
+        Game.StartRun();
         JobTests.PlayChart(Enumerable.Range(0, 11).Select(i => (i * 0.5, KeyCode.F)).ToArray());
         Assert.Contains("Score 1,300    Accuracy 100%", Game.Shown);
     }

@@ -37,7 +37,6 @@ internal static class Game
     /// <summary>Leaves any world, puts these songs in the songs folder and loads a new save.</summary>
     public static string NewWorld(params (string File, byte[] Bytes)[] songs)
     {
-        Leave();
         if (Directory.Exists(Songs)) Directory.Delete(Songs, true);
         Directory.CreateDirectory(Songs);
         foreach (var s in songs) File.WriteAllBytes(Path.Combine(Songs, s.File), s.Bytes);
@@ -73,6 +72,13 @@ internal static class Game
     {
         Run(0.5, "0:P 0.2:E");
         Assert.Contains("PLAYER PIANO", Shown);
+    }
+
+    /// <summary>"Play it yourself" started on the first piece from the menu of a new piano.</summary>
+    public static void StartRun()
+    {
+        OpenMenu();
+        Run(1, "0.4:Alpha2 0.8:Space");
     }
 
     public static string Shown => string.Join("\n", Labels.Texts());
