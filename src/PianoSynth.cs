@@ -165,7 +165,7 @@ internal sealed class PianoSynth
             {
                 long i = k - k0;
                 r = r * 1664525 + 1013904223;
-                double noise = ((r >> 9) / (double)(1 << 23)) - 1.0;
+                double noise = ((r >> 9) / (double)(1 << 22)) - 1.0;
                 mix[k] += noise * amp * 0.05 * (1.0 - i / 180.0);
             }
         }

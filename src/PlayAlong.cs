@@ -183,6 +183,8 @@ namespace PlayerPianoMod
         {
             if (IsOpen) Close();
             IsOpen = false;
+            // The cached clips are kept through unloads, so they are destroyed here.
+            foreach (var c in Clips.Values) if (c != null) UnityEngine.Object.Destroy(c);
             Clips.Clear();
         }
 

@@ -80,6 +80,9 @@ namespace PlayerPianoMod
             // Setup may be handed an object whose sources the game has destroyed since
             // they were cached -- fresh sources then.
             if (_src == null || _src.Length != 3 || _src[0] == null || _src[0].transform.parent != piano.Go.transform) {
+                // The last piano's sources go, so switching pianos doesn't pile them up.
+                if (_src != null) foreach (var s in _src) if (s != null) UnityEngine.Object.Destroy(s.gameObject);
+                if (_hits != null) UnityEngine.Object.Destroy(_hits.gameObject);
                 _src = new AudioSource[3];
                 for (int i = 0; i < _src.Length; i++)
                     _src[i] = MakeSource(piano, "PP_PianoAudio" + i, 1f);
@@ -210,8 +213,8 @@ namespace PlayerPianoMod
 
             // Collect a finished bar from the background render.
             if (_rendering != null && _rendering.IsCompleted) {
-                // A faulted render rethrows from Result; the bar is logged and not added.
-                try { Ready[_renderingChunk] = _rendering.Result; } catch (Exception e) { WoodKit.Core.Log.Warning("Player piano: a bar didn't render (" + e.Message + ")."); }
+                // A faulted render rethrows from Result; the bar is logged and left silent.
+                try { Ready[_renderingChunk] = _rendering.Result; } catch (Exception e) { WoodKit.Core.Log.Warning("Player piano: a bar didn't render (" + e.Message + ")."); Ready[_renderingChunk] = new float[(int)(ChunkSeconds * PianoSynth.Rate)]; }
                 _rendering = null;
             }
             // Start the next bar rendering while fewer than two are waiting.
