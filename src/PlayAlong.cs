@@ -393,7 +393,7 @@ namespace PlayerPianoMod
                             // Mono at 22050 samples per second, so the rendered buffers are read
                             // at that rate. DontUnloadUnusedAsset keeps the cached clips alive
                             // through unused-asset unloads.
-                            var clip = AudioClip.Create("HTF_PianoNote_" + kv.Key, kv.Value.Length, 1, 22050, false);
+                            var clip = AudioClip.Create("HTF_PianoNote_" + kv.Key, kv.Value.Length, 1, PianoSynth.Rate, false);
                             clip.SetData(new Il2CppStructArray<float>(kv.Value), 0);
                             clip.hideFlags = HideFlags.DontUnloadUnusedAsset;
                             Clips[kv.Key] = clip;

@@ -25,7 +25,7 @@ namespace PlayerPianoMod
         private static int _pieceIndex, _nextChunk, _renderingChunk, _nextRender;
         private static Task<float[]> _rendering;
         private static readonly Dictionary<int, float[]> Ready = new Dictionary<int, float[]>();
-        private static readonly AudioClip[] Pool = new AudioClip[3];  // three streaming clips, reused forever
+        private static readonly AudioClip[] Pool = new AudioClip[Sources];  // three streaming clips, reused forever
         private static readonly Stack<float[]> Spare = new Stack<float[]>();  // finished-bar scratch array,
         private static readonly object SpareLock = new object();              // handed back once copied into a clip
         // Native array the bar is staged in at SetData time.
@@ -79,11 +79,11 @@ namespace PlayerPianoMod
         private static void Setup(WoodKit.Placement.Placed piano) {
             // Setup may be handed an object whose sources the game has destroyed since
             // they were cached -- fresh sources then.
-            if (_src == null || _src.Length != 3 || _src[0] == null || _src[0].transform.parent != piano.Go.transform) {
+            if (_src == null || _src.Length != Sources || _src[0] == null || _src[0].transform.parent != piano.Go.transform) {
                 // The last piano's sources go, so switching pianos doesn't pile them up.
                 if (_src != null) foreach (var s in _src) if (s != null) UnityEngine.Object.Destroy(s.gameObject);
                 if (_hits != null) UnityEngine.Object.Destroy(_hits.gameObject);
-                _src = new AudioSource[3];
+                _src = new AudioSource[Sources];
                 for (int i = 0; i < _src.Length; i++)
                     _src[i] = MakeSource(piano, "PP_PianoAudio" + i, 1f);
                 // the keyboard mechanism's own noise, played at every note-on on top of the music
@@ -184,7 +184,7 @@ namespace PlayerPianoMod
         private static AudioClip PoolClip(int i, int samples) {
             var c = Pool[i];
             if (c == null || c.samples != samples) {
-                c = AudioClip.Create("PP_Piano_" + i, samples, 1, 22050, false);
+                c = AudioClip.Create("PP_Piano_" + i, samples, 1, PianoSynth.Rate, false);
                 c.hideFlags = HideFlags.DontUnloadUnusedAsset;    // kept through unused-asset unloads
                 Pool[i] = c;
             }
@@ -232,11 +232,11 @@ namespace PlayerPianoMod
                 double start = chunk == 0 ? dsp + _leadIn : _dspStart + chunk * ChunkSeconds;
                 // Keep one bar per source: a source's clip is only swapped once the bar it
                 // was playing has finished.
-                if (chunk < 3 || dsp >= _dspStart + (chunk - 3 + 1) * ChunkSeconds + 0.05) {
-                    var src = _src[chunk % 3];
+                if (chunk < Sources || dsp >= _dspStart + (chunk - Sources + 1) * ChunkSeconds + 0.05) {
+                    var src = _src[chunk % Sources];
                     if (src.isPlaying) src.Stop();
                     // At 22050 Hz mono a full six-second bar is 132300 samples.
-                    var clip = PoolClip(chunk % 3, samples.Length);
+                    var clip = PoolClip(chunk % Sources, samples.Length);
                     if (_native == null || _native.Length != samples.Length)
                         _native = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<float>(samples.Length);
                     // The managed samples are copied into the reused native array before SetData
