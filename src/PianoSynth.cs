@@ -73,91 +73,91 @@ internal sealed class PianoSynth
             double f0 = 440.0 * Math.Pow(2.0, (pitch - 69) / 12.0);
             // Decay time in seconds, halving every 14 semitones above pitch 33: pitch 33 gives 7
             // s, pitch 89 gives 0.4375 s, clamped to [0.35, 7].
-            double B = Math.Clamp(7.0 * Math.Pow(2.0, -(pitch - 33) / 14.0), 0.35, 7.0);
+            double baseTau = Math.Clamp(7.0 * Math.Pow(2.0, -(pitch - 33) / 14.0), 0.35, 7.0);
             // At pitch 60, partial 6 sits sqrt(1 + 0.00012*36) ≈ 1.0022 times sharp.
             double z = 0.00012 * Math.Pow(2.0, (pitch - 60) / 20.0);
             // Never more than 8, the length of both profiles.
-            int np = pitch < 50 ? 8 : pitch < 72 ? 6 : pitch < 84 ? 4 : 3;
+            int partials = pitch < 50 ? 8 : pitch < 72 ? 6 : pitch < 84 ? 4 : 3;
             double[] prof = pitch < 45 ? Dark : Bright;
             double amp = Math.Pow(vel, 1.5) * (pitch < 40 ? 0.8 : 1.0);
 
             long k0 = (long)Math.Round((start - t0) * Rate);
-            long k2 = (long)Math.Round((end - t0) * Rate);
+            long kOff = (long)Math.Round((end - t0) * Rate);
             // 11907 samples is 0.54 s at 22050 Hz, six release time constants (e^-6 ≈ 0.25%). It
             // must match the 0.54 s skip test in Render.
-            long kEnd = k2 + 11907;
+            long kEnd = kOff + 11907;
 
             int lo = (int)Math.Max(0L, k0);
-            int hi = (int)Math.Min((long)n, kEnd);
+            int hi = (int)Math.Min(n, kEnd);
             if (hi <= lo) return;
-            double damp = Math.Exp(-1.0 / (Release * Rate));
+            double releaseStep = Math.Exp(-1.0 / (Release * Rate));
 
-            for (int s = 1; s <= np; s++)
+            for (int s = 1; s <= partials; s++)
             {
                 double f = s * f0 * Math.Sqrt(1.0 + z * s * s);
                 // Partials above 9922.5 Hz are dropped to stay under Nyquist. f rises with s, so
                 // every later partial would be too.
                 if (f > Rate * 0.45) break;
-                double A = prof[s - 1] * amp * Math.Pow(vel, 0.3 * (s - 1));
-                double tau = B / (1.0 + 0.35 * (s - 1));
+                double partAmp = prof[s - 1] * amp * Math.Pow(vel, 0.3 * (s - 1));
+                double tau = baseTau / (1.0 + 0.35 * (s - 1));
 
                 // the two lowest partials get a twin running 0.052% sharp,
                 // at half amplitude and with a longer decay.
                 for (int o = 0; o < (s <= 2 ? 2 : 1); o++)
                 {
-                    double width = o == 0 ? f : f * 1.00052;
-                    double ampO = o == 0 ? A : A * 0.5;
+                    double freq = o == 0 ? f : f * 1.00052;
+                    double ampO = o == 0 ? partAmp : partAmp * 0.5;
                     double tauO = o == 0 ? tau : tau * 1.6;
-                    double wr = 2 * Math.PI * width / Rate;
-                    double Damp = Math.Exp(-1.0 / (tauO * Rate));
-                    double phi = ((pitch * 0.37 + s * 1.3 + o * 2.1) % (2 * Math.PI)); // deterministic "random" phase
+                    double wr = 2 * Math.PI * freq / Rate;
+                    double decayStep = Math.Exp(-1.0 / (tauO * Rate));
+                    double phi = (pitch * 0.37 + s * 1.3 + o * 2.1) % (2 * Math.PI); // deterministic "random" phase
                     // When the window opens mid-note, phase and decay are advanced by the samples
                     // already elapsed since the onset.
                     long fromK0 = lo - k0;
-                    double decay = ampO * Math.Pow(Damp, fromK0);
+                    double decay = ampO * Math.Pow(decayStep, fromK0);
                     double ph = wr * fromK0 + phi;
-                    double X = decay * Math.Cos(ph);
-                    double Y = decay * Math.Sin(ph);
-                    // Each sample rotates the (X, Y) phasor by wr and scales it by Damp, so Y
+                    double x = decay * Math.Cos(ph);
+                    double y = decay * Math.Sin(ph);
+                    // Each sample rotates the (x, y) phasor by wr and scales it by decayStep, so y
                     // traces a decaying sine without a per-sample Sin call.
-                    double Rotate = Damp * Math.Cos(wr), RotateSin = Damp * Math.Sin(wr);
+                    double rotCos = decayStep * Math.Cos(wr), rotSin = decayStep * Math.Sin(wr);
                     // After the note end the phasor also takes the release factor, so both decays
                     // multiply.
-                    double HeldDamp = Rotate * damp;
-                    double HeldDampSin = RotateSin * damp;
+                    double relCos = rotCos * releaseStep;
+                    double relSin = rotSin * releaseStep;
 
                     // When the window opens after the note end, the release for the samples since
-                    // k2 is applied as well.
-                    if (lo > k2)
+                    // kOff is applied as well.
+                    if (lo > kOff)
                     {
-                        double rel = Math.Pow(damp, lo - k2);
-                        X *= rel;
-                        Y *= rel;
+                        double rel = Math.Pow(releaseStep, lo - kOff);
+                        x *= rel;
+                        y *= rel;
                     }
 
                     for (int k = lo; k < hi; k++)
                     {
                         long i = k - k0;
-                        double val = Y;
+                        double val = y;
                         if (i < 90) val *= i / 90.0; // linear attack over 90 samples
                         mix[k] += val;
-                        if (k >= k2)
+                        if (k >= kOff)
                         {
-                            double Xold = X;
-                            X = Xold * HeldDamp - Y * HeldDampSin;
-                            Y = Xold * HeldDampSin + Y * HeldDamp;
+                            double xOld = x;
+                            x = xOld * relCos - y * relSin;
+                            y = xOld * relSin + y * relCos;
                         }
                         else
                         {
-                            double Xold = X;
-                            X = Xold * Rotate - Y * RotateSin;
-                            Y = Xold * RotateSin + Y * Rotate;
+                            double xOld = x;
+                            x = xOld * rotCos - y * rotSin;
+                            y = xOld * rotSin + y * rotCos;
                         }
                     }
                 }
             }
 
-            int strikeHi = (int)Math.Min((long)n, k0 + 180); // strike noise, 180 samples
+            int strikeHi = (int)Math.Min(n, k0 + 180); // strike noise, 180 samples
             // The seed depends only on pitch and start in milliseconds, so a note's click repeats
             // across renders.
             uint r = (uint)(pitch * 2654435761L) ^ (uint)(start * 1000);
