@@ -35,7 +35,7 @@ internal static class MidiImport
         public long Tick;
         public int Order;            // original order of events on the same tick
         public byte Kind;            // 0 = note off, 1 = note on, 2 = sustain pedal, 3 = tempo
-        public byte Ch, A, B;
+        public byte Ch, Pitch, Value;
         public int Tempo;            // microseconds per quarter note (for tempo events)
     }
 
@@ -91,7 +91,6 @@ internal static class MidiImport
     /// <summary>Parse a .mid byte array into a playable piece, or null if it can't be played.</summary>
     public static PianoPiece Load(byte[] d, string title)
     {
-        int pos = 0;
         if (Str(d, 0) != "MThd") throw new InvalidDataException("not a MIDI file");
         // The header length is read rather than assumed, so the first track starts after whatever
         // header size the file declares.
@@ -101,7 +100,7 @@ internal static class MidiImport
         // With the top bit clear, div is ticks per quarter note; every tick-to-second conversion
         // below divides by it.
         if ((div & 0x8000) != 0) throw new InvalidDataException("SMPTE timing isn't supported");
-        pos = 8 + hlen;
+        int pos = 8 + hlen;
 
         var evs = new List<Ev>();
         int order = 0;
@@ -120,7 +119,7 @@ internal static class MidiImport
             byte status = 0;
             while (p < end)
             {
-                tick += (long)VarLen(d, ref p);
+                tick += VarLen(d, ref p);
                 if (p >= end) break;
                 byte b = d[p];
                 if (b == 0xFF)
@@ -140,16 +139,16 @@ internal static class MidiImport
                 // status applies.
                 if ((b & 0x80) != 0) { status = b; p++; }
                 else if (status == 0) { p++; continue; }     // stray data byte
-                int type2 = status & 0xF0, ch = status & 0x0F;
+                int command = status & 0xF0, ch = status & 0x0F;
                 // Program change and channel pressure carry one data byte; the other channel
                 // messages carry two.
-                byte k = d[p], v = (byte)((type2 is 0xC0 or 0xD0) ? 0 : d[p + 1]);
-                p += (type2 is 0xC0 or 0xD0) ? 1 : 2;
+                byte k = d[p], v = (byte)((command is 0xC0 or 0xD0) ? 0 : d[p + 1]);
+                p += (command is 0xC0 or 0xD0) ? 1 : 2;
                 if (ch == 9) continue;                        // drum channel
                 // A NoteOn with velocity 0 counts as a NoteOff, as the MIDI standard allows.
-                if (type2 == 0x90 && v > 0) evs.Add(new Ev { Tick = tick, Order = order++, Kind = 1, Ch = (byte)ch, A = k, B = v });
-                else if (type2 == 0x80 || (type2 == 0x90 && v == 0)) evs.Add(new Ev { Tick = tick, Order = order++, Kind = 0, Ch = (byte)ch, A = k });
-                else if (type2 == 0xB0 && k == 64) evs.Add(new Ev { Tick = tick, Order = order++, Kind = 2, Ch = (byte)ch, B = v });
+                if (command == 0x90 && v > 0) evs.Add(new Ev { Tick = tick, Order = order++, Kind = 1, Ch = (byte)ch, Pitch = k, Value = v });
+                else if (command == 0x80 || (command == 0x90 && v == 0)) evs.Add(new Ev { Tick = tick, Order = order++, Kind = 0, Ch = (byte)ch, Pitch = k });
+                else if (command == 0xB0 && k == 64) evs.Add(new Ev { Tick = tick, Order = order++, Kind = 2, Ch = (byte)ch, Value = v });
             }
             pos = end;
         }
@@ -165,10 +164,10 @@ internal static class MidiImport
         });
 
         // Walk once, converting ticks to seconds and pairing NoteOn/NoteOff per (channel,pitch).
-        double us = 500000.0, t2 = 0, now = 0;
+        double us = 500000.0, lastTick = 0, now = 0;
         var open = new Dictionary<int, List<(double Start, int Vel)>>();
         var done = new List<(double Start, double End, int Pitch, int Vel, int Ch)>();
-        int starts = 0, all = 0;
+        int onGridStarts = 0, noteOns = 0;
         // Count the notes that start on a 32nd-note grid (or a 32nd-triplet grid); a file with most
         // notes off both grids is a recorded performance rather than a written score.
         int grid = Math.Max(1, div / 8);
@@ -177,45 +176,45 @@ internal static class MidiImport
         int beat = div % 12 == 0 ? div / 12 : 0;
         // Pedal up/down per channel, paired with the running clock so a release can be checked against it.
         var pedal = new List<(double At, bool Down, int Ch)>();
-        var pdn = new bool[16];
+        var pedalDown = new bool[16];
         foreach (var e in evs)
         {
             // The gap uses the tempo in force before this event, so a tempo change affects only
             // later ticks. For example, 240 ticks at div 480 and 500000 µs gives 0.25 s.
-            now += (e.Tick - t2) * us / 1_000_000.0 / div;
-            t2 = e.Tick;
+            now += (e.Tick - lastTick) * us / 1_000_000.0 / div;
+            lastTick = e.Tick;
             // The floor of 1 keeps a zero tempo from freezing the clock.
             if (e.Kind == 3) { us = Math.Max(1, e.Tempo); continue; }
             if (e.Kind == 1)
             {
-                all++;
+                noteOns++;
                 var atTick = e.Tick % grid;
                 // A start within one tick of a grid line counts as on it.
                 bool onGrid = atTick <= 1 || atTick >= grid - 1;
                 if (!onGrid && beat > 0) { var atBeat = e.Tick % beat; onGrid = atBeat <= 1 || atBeat >= beat - 1; }
-                if (onGrid) starts++;
+                if (onGrid) onGridStarts++;
                 // A unique key per channel and pitch; it is split back with %128 and /128 below.
-                int key = e.Ch * 128 + e.A;
+                int key = e.Ch * 128 + e.Pitch;
                 // Overlapping strikes of one key queue up; each NoteOff closes the earliest
                 // still-open one.
                 if (!open.TryGetValue(key, out var l)) open[key] = l = new List<(double, int)>();
-                l.Add((now, e.B));
+                l.Add((now, e.Value));
             }
             else if (e.Kind == 0)
             {
-                int key = e.Ch * 128 + e.A;
+                int key = e.Ch * 128 + e.Pitch;
                 if (open.TryGetValue(key, out var l) && l.Count > 0)
                 {
                     var n = l[0]; l.RemoveAt(0);
-                    done.Add((n.Start, now, e.A, n.Vel, e.Ch));
+                    done.Add((n.Start, now, e.Pitch, n.Vel, e.Ch));
                 }
             }
             else if (e.Kind == 2)
             {
-                bool down = e.B >= 64;
+                bool down = e.Value >= 64;
                 // Values of 64 and up mean down; only changes of state are recorded, so repeated
                 // values add nothing.
-                if (down != pdn[e.Ch]) { pdn[e.Ch] = down; pedal.Add((now, down, e.Ch)); }
+                if (down != pedalDown[e.Ch]) { pedalDown[e.Ch] = down; pedal.Add((now, down, e.Ch)); }
             }
         }
         // A note never released ends at the last event, but lasts at least 0.5 s.
@@ -245,7 +244,7 @@ internal static class MidiImport
         // carries noise that reads as wrong notes rather than as music: very short or very quiet
         // notes, quieter restrikes of a held key, quieter octave doubles and crowded chords.
         // Those are tidied away before the score is shaped.
-        bool offGrid = pedal.Count == 0 && all > 20 && starts < all * 0.5;
+        bool offGrid = pedal.Count == 0 && noteOns > 20 && onGridStarts < noteOns * 0.5;
         int before = done.Count;
         if (offGrid) Clean(done);
         if (done.Count == 0) return null;
@@ -269,41 +268,41 @@ internal static class MidiImport
                 if (n.Pitch < 55 && (bassCuts.Count == 0 || n.Start - bassCuts[^1] > 0.001))
                     bassCuts.Add(n.Start);
 
-        double T0 = done[0].Start;
-        int N = done.Count;
+        double t0 = done[0].Start;
+        int count = done.Count;
         var pc = new PianoPiece
         {
             Title = title,
-            Start = new float[N], KeyEnd = new float[N], SoundEnd = new float[N], Vel = new float[N],
-            Pitch = new byte[N]
+            Start = new float[count], KeyEnd = new float[count], SoundEnd = new float[count], Vel = new float[count],
+            Pitch = new byte[count]
         };
         // A hand's playing volume scales with its notes, so use the loudest note we'll show rather
         // than the file's absolute velocity range; that way the quietest hand still sounds natural
         // instead of disappearing.
         int loud = 1;
         foreach (var n in done) loud = Math.Max(loud, n.Vel);
-        for (int i = 0; i < N; i++)
+        for (int i = 0; i < count; i++)
         {
             var n = done[i];
-            double sRaw = n.Start - T0;
+            double sRaw = n.Start - t0;
             // A key stays down at least 30 ms.
-            double kRaw = Math.Max(sRaw + 0.03, n.End - T0);
+            double kRaw = Math.Max(sRaw + 0.03, n.End - t0);
             double r = kRaw;
-            bool damp = false;
-            double nextUpDown = -1;
-            // pedal is in time order. damp ends as the pedal state on this note's channel at its
-            // key release; if the pedal is down, the sound lasts to the next pedal-up, or 3 s past
-            // release if it never lifts.
+            bool sustained = false;
+            double pedalUp = -1;
+            // pedal is in time order. sustained ends as the pedal state on this note's channel at
+            // its key release; if the pedal is down, the sound lasts to the next pedal-up, or 3 s
+            // past release if it never lifts.
             foreach (var p in pedal)
             {
                 if (p.Ch != n.Ch) continue;
-                double at = p.At - T0;
-                if (at <= kRaw) damp = p.Down;
-                else if (damp && !p.Down) { nextUpDown = at; break; }
+                double at = p.At - t0;
+                if (at <= kRaw) sustained = p.Down;
+                else if (sustained && !p.Down) { pedalUp = at; break; }
             }
-            if (damp) r = nextUpDown > 0 ? nextUpDown : kRaw + 3.0;
+            if (sustained) r = pedalUp > 0 ? pedalUp : kRaw + 3.0;
             // Without pedal data, a dense or recorded piece rings 120 ms past the key release.
-            if (pedal.Count == 0 & rhythm) r = kRaw + 0.12;
+            if (pedal.Count == 0 && rhythm) r = kRaw + 0.12;
             else if (pedal.Count == 0)
             {
                 // Searching just past this note's start finds the next bass note strictly after
@@ -311,7 +310,7 @@ internal static class MidiImport
                 // insertion index.
                 int next = bassCuts.BinarySearch(n.Start + 0.001);
                 if (next < 0) next = ~next;
-                double cut = next < bassCuts.Count ? bassCuts[next] - T0 : sRaw + 3.0;
+                double cut = next < bassCuts.Count ? bassCuts[next] - t0 : sRaw + 3.0;
                 // The note rings until the next bass strike, at most 3 s after its start, but
                 // never ends before its key-up.
                 r = Math.Max(kRaw, Math.Min(cut, sRaw + 3.0));
@@ -380,7 +379,7 @@ internal static class MidiImport
         // Notes struck within 50 ms of each other: the upper of an octave, twelfth, two octaves or
         // two octaves and a third is dropped when it is much quieter than the lower one, and of two
         // notes a semitone or a tone apart the one at less than half the other's velocity goes.
-        var dout = new bool[notes.Count];
+        var drop = new bool[notes.Count];
         for (int i = 0; i < notes.Count; i++)
             for (int j = i - 1; j >= 0 && notes[i].Start - notes[j].Start < 0.05; j--)
             {
@@ -388,10 +387,10 @@ internal static class MidiImport
                 // w is the higher note and l the lower one.
                 int w = gap > 0 ? i : j, l = gap > 0 ? j : i;
                 gap = Math.Abs(gap);
-                if ((gap == 12 || gap == 19 || gap == 24 || gap == 28) && notes[w].Vel < notes[l].Vel * 0.6) { dout[w] = true; continue; }
+                if ((gap == 12 || gap == 19 || gap == 24 || gap == 28) && notes[w].Vel < notes[l].Vel * 0.6) { drop[w] = true; continue; }
                 if (gap == 1 || gap == 2)                       // a cluster, not a line
                     if (Math.Min(notes[i].Vel, notes[j].Vel) < Math.Max(notes[i].Vel, notes[j].Vel) * 0.5)
-                        dout[notes[i].Vel < notes[j].Vel ? i : j] = true;
+                        drop[notes[i].Vel < notes[j].Vel ? i : j] = true;
             }
         // More than eight notes struck within 40 ms: keep the lowest and the seven loudest.
         for (int i = 0; i < notes.Count;)
@@ -399,7 +398,7 @@ internal static class MidiImport
             int e = i;
             while (e < notes.Count && notes[e].Start - notes[i].Start < 0.04) e++;
             var live = new List<int>();
-            for (int k = i; k < e; k++) if (!dout[k]) live.Add(k);
+            for (int k = i; k < e; k++) if (!drop[k]) live.Add(k);
             if (live.Count > 8)
             {
                 int bass = live[0];
@@ -408,12 +407,12 @@ internal static class MidiImport
                 // first seven by velocity.
                 live.Remove(bass);
                 live.Sort((a, b) => notes[b].Vel.CompareTo(notes[a].Vel));
-                for (int k = 7; k < live.Count; k++) dout[live[k]] = true;
+                for (int k = 7; k < live.Count; k++) drop[live[k]] = true;
             }
             i = e;
         }
         var rest = new List<(double, double, int, int, int)>(notes.Count);
-        for (int i = 0; i < notes.Count; i++) if (!dout[i]) rest.Add(notes[i]);
+        for (int i = 0; i < notes.Count; i++) if (!drop[i]) rest.Add(notes[i]);
         notes.Clear(); notes.AddRange(rest);
     }
 
