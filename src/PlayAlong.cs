@@ -50,7 +50,7 @@ namespace PlayerPianoMod
 
         enum Mode { Main, Setup, Loading, Play, Results }
         static Mode _mode;
-        static WoodKit.Placement.Placed _piano;
+        static Placed _piano;
         static int _piece;
         /// <summary>
         /// T is in song seconds. Lane stays -1 until the lane pass sets it to 0..5, and 6 is the
@@ -205,7 +205,6 @@ namespace PlayerPianoMod
             List<Note> notes = new List<Note>();
             int total = p.Start.Length;
             float lastT = -9f, lastChord = -9f;
-            {
             for (int i = 0; i < total; )
             {
                 // Every note starting within 0.03 s of the group's first note counts as struck
@@ -249,7 +248,6 @@ namespace PlayerPianoMod
                 // the left hand's own keys are deliberately left for PlayerPiano —
                 // what it plays with its notes is a fine piano, not a fine bassline.
                 i = j;
-            }
             }
 
             // Now lanes, from which way the line moves between one played note and
@@ -351,15 +349,15 @@ namespace PlayerPianoMod
             // Escape and Backspace both count. Loading, Play and Results act on them without
             // waiting for the arming delay.
             bool esc = InputUtil.Down(KeyCode.Escape) || InputUtil.Down(KeyCode.Backspace);
-            var s0 = PlayerPiano.Pieces; if (s0.Count == 0) { Close(); return; }
-            _piece = Mathf.Clamp(_piece, 0, s0.Count - 1);   // the pieces can change underneath us
+            var pieces = PlayerPiano.Pieces; if (pieces.Count == 0) { Close(); return; }
+            _piece = Mathf.Clamp(_piece, 0, pieces.Count - 1);   // the pieces can change underneath us
             switch (_mode)
             {
                 case Mode.Main:
                     ShowCursor(true);
                     if (esc && armed) { Close(); return; }
-                    if (InputUtil.Down(KeyCode.LeftArrow) || InputUtil.Down(KeyCode.A)) _piece = (_piece + s0.Count - 1) % s0.Count;
-                    if (InputUtil.Down(KeyCode.RightArrow) || InputUtil.Down(KeyCode.D)) _piece = (_piece + 1) % s0.Count;
+                    if (InputUtil.Down(KeyCode.LeftArrow) || InputUtil.Down(KeyCode.A)) _piece = (_piece + pieces.Count - 1) % pieces.Count;
+                    if (InputUtil.Down(KeyCode.RightArrow) || InputUtil.Down(KeyCode.D)) _piece = (_piece + 1) % pieces.Count;
                     if (armed)
                     {
                         if (InputUtil.Down(KeyCode.Alpha1) || InputUtil.Down(KeyCode.Keypad1)) { LetItPlay(); return; }
@@ -373,8 +371,8 @@ namespace PlayerPianoMod
                     // Resetting _openedAt re-arms the delay, so the press that went back cannot
                     // also act in the main menu.
                     if (esc && armed) { _mode = Mode.Main; _openedAt = Time.unscaledTime; return; }   // back, not away
-                    if (InputUtil.Down(KeyCode.UpArrow) || InputUtil.Down(KeyCode.W)) _piece = (_piece + s0.Count - 1) % s0.Count;
-                    if (InputUtil.Down(KeyCode.DownArrow) || InputUtil.Down(KeyCode.S)) _piece = (_piece + 1) % s0.Count;
+                    if (InputUtil.Down(KeyCode.UpArrow) || InputUtil.Down(KeyCode.W)) _piece = (_piece + pieces.Count - 1) % pieces.Count;
+                    if (InputUtil.Down(KeyCode.DownArrow) || InputUtil.Down(KeyCode.S)) _piece = (_piece + 1) % pieces.Count;
                     if (InputUtil.Down(KeyCode.LeftArrow) || InputUtil.Down(KeyCode.A)) _diff = (_diff + 2) % 3;
                     if (InputUtil.Down(KeyCode.RightArrow) || InputUtil.Down(KeyCode.D)) _diff = (_diff + 1) % 3;
                     // Gated by armed, so a Space still held from the results screen does not start
@@ -431,7 +429,7 @@ namespace PlayerPianoMod
         static void PlayTick(float t)
         {
             // Hits.
-            for (int lane = 0; lane < 7; lane++)
+            for (int lane = 0; lane < LaneKeys.Length; lane++)
             {
                 if (!InputUtil.Down(LaneKeys[lane])) continue;
                 Note best = null;
@@ -486,9 +484,8 @@ namespace PlayerPianoMod
             if (t > songEnd + 2.5f)
             {
                 string key = PlayerPiano.Pieces[_piece].Title + "|" + _diff;
-                int prev;
                 // A piece with no record reads 0, so a run scoring 0 is never a new best.
-                Best.TryGetValue(key, out prev);
+                Best.TryGetValue(key, out int prev);
                 _newBest = _score > prev;
                 if (_newBest) Best[key] = _score;
                 // The song is stopped before Recital.Finish reads the run. Resetting _openedAt
@@ -552,7 +549,7 @@ namespace PlayerPianoMod
             if (_white == null || _white.normal.background == null)
             {
                 var tx = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                var px = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Color32>(4);
+                var px = new Il2CppStructArray<Color32>(4);
                 for (int k = 0; k < 4; k++) px[k] = new Color32(255, 255, 255, 255);
                 tx.SetPixels32(px); tx.Apply(); tx.hideFlags = HideFlags.DontUnloadUnusedAsset;
                 _white = new GUIStyle();
@@ -618,10 +615,9 @@ namespace PlayerPianoMod
             // _ahead is how many seconds of song the lane shows, never under 1.2. Example: a 1080
             // px screen on Normal gives (830 − 60) / 340 ≈ 2.26 s.
             _ahead = Mathf.Max(1.2f, (_hitY - 60f) / Speed);
-            // -3 matches LeadIn, so the highway rests where the run will begin.
-            float now = _mode == Mode.Play ? _clock : -3f;    // before play starts the highway sits at the lead-in
+            float now = _mode == Mode.Play ? _clock : -(float)LeadIn;    // before play starts the highway sits at the lead-in
             // One lane's width at the hit line, since the 0..6 axis spans 2 × _hw.
-            float hw = _hw * 2f / 6f;           // a full lane, at the line
+            float laneW = _hw * 2f / 6f;        // a full lane, at the line
 
             // The picture is drawn on repaint only; the labels follow on every event.
             if (Event.current != null && Event.current.type == EventType.Repaint)
@@ -677,7 +673,7 @@ namespace PlayerPianoMod
                     // S(0) is 1 and S(1) = 1 / 3.3 ≈ 0.30. S clamps u at -0.2, so a note just past
                     // the line keeps a positive scale.
                     float sz = S(u);
-                    float sw = 26f * sz;                           // note height, in depth
+                    float noteH = 26f * sz;                        // note height, in depth
                     // Yof maps S linearly, so u 0 lands on _hitY and u 1 on _topY. Example:
                     // halfway in time, u 0.5 gives S ≈ 0.465. That is only (0.465 − 0.303) / 0.697
                     // ≈ 23% of the way down, so notes speed up as they near the line.
@@ -688,12 +684,12 @@ namespace PlayerPianoMod
                     if (n.Lane == 6)
                     {
                         float ax = Xof(0.04f, u), bx = Xof(5.96f, u);
-                        Q(ax, cy - sw * 0.5f + 3f * sz, bx, cy - sw * 0.5f + 3f * sz, bx, cy + sw * 0.5f + 3f * sz, ax, cy + sw * 0.5f + 3f * sz, new Color(0, 0, 0, 0.40f * seen), new Color(0, 0, 0, 0.40f * seen));
-                        Q(ax, cy - sw * 0.5f, bx, cy - sw * 0.5f, bx, cy + sw * 0.5f, ax, cy + sw * 0.5f, new Color(1f, 0.9f, 0.55f, seen), new Color(0.85f, 0.55f, 0.12f, seen));
+                        Q(ax, cy - noteH * 0.5f + 3f * sz, bx, cy - noteH * 0.5f + 3f * sz, bx, cy + noteH * 0.5f + 3f * sz, ax, cy + noteH * 0.5f + 3f * sz, new Color(0, 0, 0, 0.40f * seen), new Color(0, 0, 0, 0.40f * seen));
+                        Q(ax, cy - noteH * 0.5f, bx, cy - noteH * 0.5f, bx, cy + noteH * 0.5f, ax, cy + noteH * 0.5f, new Color(1f, 0.9f, 0.55f, seen), new Color(0.85f, 0.55f, 0.12f, seen));
                         // lane rails
-                        for (int l = 1; l < 6; l++) R(Xof(l, u) - 1f, cy - sw * 0.5f, 2f, sw, new Color(0.45f, 0.28f, 0.05f, 0.6f * seen), new Color(0.45f, 0.28f, 0.05f, 0.6f * seen));
+                        for (int l = 1; l < 6; l++) R(Xof(l, u) - 1f, cy - noteH * 0.5f, 2f, noteH, new Color(0.45f, 0.28f, 0.05f, 0.6f * seen), new Color(0.45f, 0.28f, 0.05f, 0.6f * seen));
                         // the leading edge
-                        R(ax, cy - sw * 0.5f, bx - ax, Mathf.Max(1f, sw * 0.18f), new Color(1, 1, 0.9f, 0.9f * seen), new Color(1, 1, 0.9f, 0.3f * seen));
+                        R(ax, cy - noteH * 0.5f, bx - ax, Mathf.Max(1f, noteH * 0.18f), new Color(1, 1, 0.9f, 0.9f * seen), new Color(1, 1, 0.9f, 0.3f * seen));
                         continue;
                     }
                     Color col = LaneColors[n.Lane];
@@ -702,16 +698,16 @@ namespace PlayerPianoMod
                     float cx = Xof(n.Lane + 0.10f, u), nw = Xof(n.Lane + 0.90f, u) - cx;
 
                     // shadow
-                    R(cx + 2f * sz, cy - sw * 0.5f + 4f * sz, nw, sw, new Color(0, 0, 0, 0.45f * seen), new Color(0, 0, 0, 0.45f * seen));
+                    R(cx + 2f * sz, cy - noteH * 0.5f + 4f * sz, nw, noteH, new Color(0, 0, 0, 0.45f * seen), new Color(0, 0, 0, 0.45f * seen));
                     // the coloured track it runs along — what a note falls on is what
                     // tells you which lane it is in
-                    R(cx - 2f * sz, cy - sw * 0.5f - 2f * sz, nw + 4f * sz, sw + 4f * sz, A(col, 0.9f * seen), A(col, 0.9f * seen));
+                    R(cx - 2f * sz, cy - noteH * 0.5f - 2f * sz, nw + 4f * sz, noteH + 4f * sz, A(col, 0.9f * seen), A(col, 0.9f * seen));
                     // the block itself: a slab, the way its lane colour reads
-                    R(cx, cy - sw * 0.5f, nw, sw, new Color(1f, 0.99f, 0.95f, seen), new Color(0.86f, 0.84f, 0.78f, seen));
+                    R(cx, cy - noteH * 0.5f, nw, noteH, new Color(1f, 0.99f, 0.95f, seen), new Color(0.86f, 0.84f, 0.78f, seen));
                     // lane-coloured edge along the bottom — which lane it is, at a glance
-                    R(cx, cy + sw * 0.5f - Mathf.Max(2f, sw * 0.22f), nw, Mathf.Max(2f, sw * 0.22f), A(col, 0.85f * seen), A(col * 0.7f, seen));
+                    R(cx, cy + noteH * 0.5f - Mathf.Max(2f, noteH * 0.22f), nw, Mathf.Max(2f, noteH * 0.22f), A(col, 0.85f * seen), A(col * 0.7f, seen));
                     // a light edge across the front, there so you see it coming
-                    R(cx + nw * 0.08f, cy - sw * 0.5f + 1f, nw * 0.84f, Mathf.Max(1f, sw * 0.16f), new Color(1, 1, 1, 0.8f * seen), new Color(1, 1, 1, 0f));
+                    R(cx + nw * 0.08f, cy - noteH * 0.5f + 1f, nw * 0.84f, Mathf.Max(1f, noteH * 0.16f), new Color(1, 1, 1, 0.8f * seen), new Color(1, 1, 1, 0f));
                 }
 
                 // ---- hit line ------------------------------------------------
@@ -723,7 +719,7 @@ namespace PlayerPianoMod
                 {
                     bool held = InputUtil.Held(LaneKeys[i]);
                     // Keys are drawn at the hit line's scale, 3 px in from each lane edge.
-                    float cx = Xof(i, 0f) + 3f, targetW = hw * S(0f) - 6f;
+                    float cx = Xof(i, 0f) + 3f, targetW = laneW * S(0f) - 6f;
                     float rise = held ? 5f : 0f;                  // a key going down under you
                     Color c = LaneColors[i];
                     R(cx + 3f, lineY + 6f, targetW, padY, new Color(0, 0, 0, .50f), new Color(0, 0, 0, .20f));
@@ -743,14 +739,14 @@ namespace PlayerPianoMod
                 // Black keys between the lanes, where a piano's would sit.
                 foreach (float wall in new[] { 1f, 2f, 4f, 5f })
                 {
-                    float cx2 = Xof(wall, 0f), w2 = hw * .46f;
-                    R(cx2 - w2 * .5f + 2f, lineY + 4f, w2, padY * .55f, new Color(0, 0, 0, .50f), new Color(0, 0, 0, .20f));
-                    R(cx2 - w2 * .5f, lineY, w2, padY * .55f, new Color(.16f, .15f, .17f), new Color(.04f, .04f, .05f));
-                    R(cx2 - w2 * .5f + 3f, lineY + 2f, w2 - 6f, 6f, new Color(.45f, .44f, .48f, .9f), new Color(.20f, .20f, .22f, .4f));
+                    float cx = Xof(wall, 0f), keyW = laneW * .46f;
+                    R(cx - keyW * .5f + 2f, lineY + 4f, keyW, padY * .55f, new Color(0, 0, 0, .50f), new Color(0, 0, 0, .20f));
+                    R(cx - keyW * .5f, lineY, keyW, padY * .55f, new Color(.16f, .15f, .17f), new Color(.04f, .04f, .05f));
+                    R(cx - keyW * .5f + 3f, lineY + 2f, keyW - 6f, 6f, new Color(.45f, .44f, .48f, .9f), new Color(.20f, .20f, .22f, .4f));
                 }
-                bool held6 = InputUtil.Held(KeyCode.Space);
+                bool spaceHeld = InputUtil.Held(KeyCode.Space);
                 float bx0 = Xof(0f, 0f), bx1 = Xof(6f, 0f);
-                R(bx0, lineY + padY + 10f, bx1 - bx0, 30f, held6 ? new Color(1f, .9f, .5f) : new Color(.55f, .42f, .15f, .95f), held6 ? new Color(.95f, .65f, .15f) : new Color(.30f, .22f, .07f, .95f));
+                R(bx0, lineY + padY + 10f, bx1 - bx0, 30f, spaceHeld ? new Color(1f, .9f, .5f) : new Color(.55f, .42f, .15f, .95f), spaceHeld ? new Color(.95f, .65f, .15f) : new Color(.30f, .22f, .07f, .95f));
                 {
                     float age = Time.unscaledTime - JudgeAt[6];
                     if (JudgeAt[6] > 0f && age < .30f && JudgeText[6] != "MISS")
@@ -787,14 +783,14 @@ namespace PlayerPianoMod
 
             }
             if (_mode == Mode.Loading) GUI.Label(new Rect(_hx - 200, _topY + 40f, 400f, 40f), "Get ready...",
-                 Style(28, UnityEngine.Color.white));
+                 Style(28, Color.white));
 
             GUI.Label(new Rect(_hx - 300, _topY - 50f, 600f, 30f), title + "  (" + DiffNames[_diff] + ")",
-                      Style(18, UnityEngine.Color.white));
+                      Style(18, Color.white));
             float bottomY = _hitY - 6f;
             for (int i = 0; i < 6; i++)
             {
-                float cx = Xof(i, 0f), targetW = hw * S(0f);
+                float cx = Xof(i, 0f), targetW = laneW * S(0f);
                 GUI.Label(new Rect(cx, bottomY + 52f, targetW, 32f), LaneLabels[i],
                           Style(22, new Color(.15f, .13f, .12f)));
                 float age = Time.unscaledTime - JudgeAt[i];
@@ -817,7 +813,7 @@ namespace PlayerPianoMod
                 }
             }
             float px = Xof(6f, 0f) + 30f, py = _hitY - 270f;
-            GUI.Label(new Rect(px + 14, py + 12, 210, 40), _score.ToString("N0"), Style(32, UnityEngine.Color.white, TextAnchor.MiddleLeft, true));
+            GUI.Label(new Rect(px + 14, py + 12, 210, 40), _score.ToString("N0"), Style(32, Color.white, TextAnchor.MiddleLeft, true));
             GUI.Label(new Rect(px + 14, py + 56, 120, 50), $"x{Multiplier}", Style(34, Multiplier >= 4 ? new Color(1f, .82f, .3f) : new Color(.75f, .85f, 1f), TextAnchor.MiddleLeft, true));
             GUI.Label(new Rect(px + 110, py + 60, 110, 44), _combo + " combo", Style(17, new Color(.8f, .9f, 1f), TextAnchor.MiddleLeft, false));
             GUI.Label(new Rect(px + 14, py + 108, 210, 28), "Accuracy " + (Accuracy * 100f).ToString("0") + "%", Style(16, new Color(.7f, .75f, .8f), TextAnchor.MiddleLeft, false));
@@ -843,16 +839,16 @@ namespace PlayerPianoMod
         // Labels draw every frame, and GUIStyle is a handle to a native object,
         // so the styles are cached by size, anchor and weight instead of being
         // made anew for every call.
-        static UnityEngine.GUIStyle Style(int size, UnityEngine.Color c,
-            UnityEngine.TextAnchor a = UnityEngine.TextAnchor.MiddleCenter, bool bold = true)
+        static GUIStyle Style(int size, Color c,
+            TextAnchor a = TextAnchor.MiddleCenter, bool bold = true)
         {
             // TextAnchor values run 0..8, so anchor × 2 + bold stays below 64 and different sizes
             // never share an id. The colour is not in the key. It is written on every call, so a
             // returned style holds the caller's colour only until the next call.
             int id = size * 64 + (int)a * 2 + (bold ? 1 : 0);
             if (!Styles.TryGetValue(id, out var st) || st == null)
-                Styles[id] = st = new UnityEngine.GUIStyle(UnityEngine.GUI.skin.label)
-                    { fontSize = size, alignment = a, fontStyle = bold ? UnityEngine.FontStyle.Bold : UnityEngine.FontStyle.Normal };
+                Styles[id] = st = new GUIStyle(GUI.skin.label)
+                    { fontSize = size, alignment = a, fontStyle = bold ? FontStyle.Bold : FontStyle.Normal };
             st.normal.textColor = c;
             return st;
         }
@@ -864,8 +860,8 @@ namespace PlayerPianoMod
             if (!IsOpen) return;
             float W = Screen.width, H = Screen.height;
             Fill(new Rect(0, 0, W, H), new Color(0, 0, 0, .55f));
-            var pieces0 = PlayerPiano.Pieces;
-            string song = pieces0.Count > 0 ? PlayerPiano.Short(pieces0[_piece].Title) : "";
+            var pieces = PlayerPiano.Pieces;
+            string song = pieces.Count > 0 ? PlayerPiano.Short(pieces[_piece].Title) : "";
             Color gold = new Color(1f, .85f, .45f), mute = new Color(.75f, .80f, .90f);
 
             if (_mode == Mode.Main)
@@ -877,13 +873,13 @@ namespace PlayerPianoMod
                 WoodKit.Ui.Fill(new Rect(bx, by, bw, bh), new Color(.06f, .05f, .08f, .97f));
                 WoodKit.Ui.Frame(new Rect(bx, by, bw, bh), new Color(1f, .85f, .45f, .5f), 2f);
                 WoodKit.Ui.Text(new Rect(bx, by + 14f, bw, 40f), "PLAYER PIANO", 30, gold, TextAnchor.MiddleCenter, true, true);
-                WoodKit.Ui.Text(new Rect(bx, by + 56f, bw, 24f), play ? "Now playing: " + PlayerPiano.Short(pieces0[PlayerPiano.PieceIndex].Title) : "The piano is quiet", 15, mute, TextAnchor.MiddleCenter, false, true);
+                WoodKit.Ui.Text(new Rect(bx, by + 56f, bw, 24f), play ? "Now playing: " + PlayerPiano.Short(pieces[PlayerPiano.PieceIndex].Title) : "The piano is quiet", 15, mute, TextAnchor.MiddleCenter, false, true);
 
                 WoodKit.Ui.Text(new Rect(bx, by + 92f, bw, 22f), "Piece", 14, new Color(.6f, .6f, .7f), TextAnchor.MiddleCenter, false, true);
-                if (WoodKit.Ui.Button(new Rect(bx + 30, by + 116f, 50f, 44f), "<", fontSize: 22)) _piece = (_piece + pieces0.Count - 1) % pieces0.Count;
+                if (WoodKit.Ui.Button(new Rect(bx + 30, by + 116f, 50f, 44f), "<", fontSize: 22)) _piece = (_piece + pieces.Count - 1) % pieces.Count;
                 WoodKit.Ui.Fill(new Rect(bx + 90f, by + 116f, bw - 180f, 44f), new Color(1, 1, 1, .06f));
                 WoodKit.Ui.Text(new Rect(bx + 90f, by + 116f, bw - 180f, 44f), song, 17, Color.white, TextAnchor.MiddleCenter, true, true);
-                if (WoodKit.Ui.Button(new Rect(bx + bw - 80f, by + 116f, 50f, 44f), ">", fontSize: 22)) _piece = (_piece + 1) % pieces0.Count;
+                if (WoodKit.Ui.Button(new Rect(bx + bw - 80f, by + 116f, 50f, 44f), ">", fontSize: 22)) _piece = (_piece + 1) % pieces.Count;
 
                 float half = (bw - 80f) / 2f;
                 if (WoodKit.Ui.Button(new Rect(bx + 30, by + 184f, half, 70f), "AUTOPLAY\n[1]", fontSize: 20)) { LetItPlay(); return; }
@@ -923,19 +919,19 @@ namespace PlayerPianoMod
                 }
                 // Clamped after both moves, so the list never scrolls past its last full page.
                 // Example: 20 pieces with 13 rows fitting keeps _listTop within 0..7.
-                _listTop = Mathf.Clamp(_listTop, 0, Mathf.Max(0, pieces0.Count - fit));
-                int shown = Mathf.Min(fit, pieces0.Count);
+                _listTop = Mathf.Clamp(_listTop, 0, Mathf.Max(0, pieces.Count - fit));
+                int shown = Mathf.Min(fit, pieces.Count);
                 WoodKit.Ui.Text(new Rect(bx + 30, by + 44, bw - 60, 22f),
-                                $"{_piece + 1} of {pieces0.Count}", 13, mute, TextAnchor.MiddleRight, false, false);
+                                $"{_piece + 1} of {pieces.Count}", 13, mute, TextAnchor.MiddleRight, false, false);
                 for (int k = 0; k < shown; k++)
                 {
                     int idx = _listTop + k;
                     Rect r = new Rect(bx + 30, by + 74f + k * 28f, bw - 60, 25f);
                     bool sel = idx == _piece;
                     WoodKit.Ui.Fill(r, sel ? new Color(.32f, .22f, .50f, .95f) : WoodKit.Ui.Hover(r) ? new Color(1, 1, 1, .10f) : new Color(1, 1, 1, .04f));
-                    Best.TryGetValue(pieces0[idx].Title + "|" + _diff, out int bst);
-                    WoodKit.Ui.Text(new Rect(r.x + 10, r.y, r.width - 140, r.height), PlayerPiano.Short(pieces0[idx].Title), 15, sel ? Color.white : new Color(.8f, .8f, .85f), TextAnchor.MiddleLeft, sel, false);
-                    if (bst > 0) WoodKit.Ui.Text(new Rect(r.xMax - 140f, r.y, 130f, r.height), $"best {bst:N0}", 13, new Color(.6f, .9f, .6f), TextAnchor.MiddleRight, false, false);
+                    Best.TryGetValue(pieces[idx].Title + "|" + _diff, out int bestScore);
+                    WoodKit.Ui.Text(new Rect(r.x + 10, r.y, r.width - 140, r.height), PlayerPiano.Short(pieces[idx].Title), 15, sel ? Color.white : new Color(.8f, .8f, .85f), TextAnchor.MiddleLeft, sel, false);
+                    if (bestScore > 0) WoodKit.Ui.Text(new Rect(r.xMax - 140f, r.y, 130f, r.height), $"best {bestScore:N0}", 13, new Color(.6f, .9f, .6f), TextAnchor.MiddleRight, false, false);
                     if (WoodKit.Ui.Click(r)) _piece = idx;
                 }
 
@@ -968,9 +964,9 @@ namespace PlayerPianoMod
                 if (_newBest) WoodKit.Ui.Text(new Rect(bx, by + 226f, bw, 30f), "NEW BEST!", 24, new Color(.5f, 1f, .6f), TextAnchor.MiddleCenter, true, true);
                 // Whether anyone heard it.
                 if (_tipLine != null) WoodKit.Ui.Text(new Rect(bx, by + 258f, bw, 30f), _tipLine, 17, gold, TextAnchor.MiddleCenter, false, true);
-                float w2 = (bw - 80f) / 2f;
-                if (WoodKit.Ui.Button(new Rect(bx + 30, by + 300f, w2, 50f), "Play again  [Space]", fontSize: 17)) { GoSetup(); return; }
-                if (WoodKit.Ui.Button(new Rect(bx + 50 + w2, by + 300f, w2, 50f), "Leave  [Esc]", fontSize: 17)) Close();
+                float half = (bw - 80f) / 2f;
+                if (WoodKit.Ui.Button(new Rect(bx + 30, by + 300f, half, 50f), "Play again  [Space]", fontSize: 17)) { GoSetup(); return; }
+                if (WoodKit.Ui.Button(new Rect(bx + 50 + half, by + 300f, half, 50f), "Leave  [Esc]", fontSize: 17)) Close();
                 return;
             }
 
